@@ -251,10 +251,10 @@ class TrayApp : ApplicationContext {
   }
 
   void RefreshNow(bool manual) {
-    // Refreshes never overlap. The 10 s gap is counted from the last applied result and applies to
-    // manual refreshes too.
+    // Refreshes never overlap. The 10 s gap is counted from the last applied result and applies
+    // only to automatic refreshes; a manual one skips it.
     if (busy) return;
-    if ((DateTime.Now - lastFetch).TotalSeconds < 10) return;
+    if (!manual && (DateTime.Now - lastFetch).TotalSeconds < 10) return;
     busy = true;
     popup.R.Refreshing = true;
     if (popup.Visible) popup.Invalidate();
