@@ -91,10 +91,10 @@ static class ClaudeProvider {
           Percent = Convert.ToDouble(Api.Get(w, "utilization")), ResetsAt = Api.Iso(Api.Get(w, "resets_at")) });
     }
     // Сохранённые сбросы лимита: сумма по всем грантам, ближайший срок среди непустых.
-    var grants = Api.Get(usage, "cedar_ember", "grants") as object[];
-    if (Api.Get(usage, "cedar_ember") != null) {
+    object ember = Api.Get(usage, "cedar_ember");
+    if (ember != null) {
       st.Resets = new ResetInfo { Known = true };
-      foreach (object grant in grants ?? new object[0]) {
+      foreach (object grant in Api.Get(ember, "grants") as object[] ?? new object[0]) {
         int left = Convert.ToInt32(Api.Get(grant, "resets_left"));
         DateTime? ends = Api.Iso(Api.Get(grant, "ends_at"));
         st.Resets.Count += left;

@@ -6,8 +6,7 @@
 set -e
 here=$(cd "$(dirname "$0")" && pwd)
 exe=$here/../src/bin/Debug/net48/LimitsWidget.exe server=$here/bin/Debug/net48/UsageServer.exe
-[ -f "$exe" ] || dotnet build "$here/../src" -v q
-[ -f "$server" ] || dotnet build "$here" -v q
+dotnet build "$here/../src" -v q -nologo >/dev/null && dotnet build "$here" -v q -nologo >/dev/null
 port=${STUB_PORT:-8765}
 mono "$server" "$port" "${STUB_DATA:-$here/server}" & pid=$!
 trap 'kill $pid' EXIT
