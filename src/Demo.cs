@@ -10,9 +10,10 @@ namespace LimitsWidget
     {
         public static void Render(string[] args)
         {
-            // When more than two arguments are given, the third must be a number, parsed with a
-            // dot separator regardless of locale; the flags may appear anywhere.
-            float dpi = args.Length > 2 ? float.Parse(args[2], CultureInfo.InvariantCulture) : 96f;
+            // The third argument is the dpi when it is a number, parsed with a dot separator
+            // regardless of locale; else 96. The flags may appear anywhere.
+            float dpi;
+            if (args.Length <= 2 || !float.TryParse(args[2], NumberStyles.Float, CultureInfo.InvariantCulture, out dpi)) dpi = 96f;
             bool light = Array.IndexOf(args, "light") >= 0;
             L10n.SetLanguage(Array.IndexOf(args, "en") >= 0, false);
             DateTime now = DateTime.Now;

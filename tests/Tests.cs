@@ -77,10 +77,10 @@ public class JobTests {
   public void RenderWritesPopupAndIconsAtTheirSizes() {
     string dir = Stand.Temp();
     using (var stand = new Stand(4)) {
-      foreach (string args in new[] { "hi.png 144 en light errors", "plain.png" })
+      foreach (string args in new[] { "hi.png 144 en light errors", "plain.png", "flags.png en light" })
         using (Process p = stand.Start("LimitsWidget.exe", "--render " + Path.Combine(dir, args))) Assert.True(p.WaitForExit(60000));
     }
-    foreach (var size in new[] { Tuple.Create("hi.png", 540), Tuple.Create("plain.png", 360),
+    foreach (var size in new[] { Tuple.Create("hi.png", 540), Tuple.Create("plain.png", 360), Tuple.Create("flags.png", 360),
         Tuple.Create("hi_icon16.png", 16), Tuple.Create("plain_icon64.png", 64) })
       using (var png = new Bitmap(Path.Combine(dir, size.Item1))) {
         Assert.Equal(size.Item2, png.Width);
