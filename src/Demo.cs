@@ -5,7 +5,7 @@ using System.IO;
 
 namespace LimitsWidget
 {
-    // Рендер демо-картинки попапа для README: LimitsWidget.exe render file.png [dpi] [en] [light] [errors]
+    // Рендер демо-картинки попапа для README: LimitsWidget.exe --render file.png [dpi] [en] [light] [errors]
     static class Demo
     {
         public static void Render(string[] args)
