@@ -440,7 +440,7 @@ static class Program {
       return;
     }
     string cur = Application.ExecutablePath;
-    // Отложенное обновление: programm запустили из временного .new.exe
+    // Отложенное обновление: программу запустили из временного .new.exe
     // (рядом обычный exe занят — он работает). Копируем себя поверх,
     // стартуем настоящий exe и уходим.
     if (cur.EndsWith(".new.exe", StringComparison.OrdinalIgnoreCase)) {
